@@ -1,0 +1,9 @@
+namespace Mototrbo.Xnl.Messages
+{
+	public class XnlSysmapRequest : XnlMessage
+	{
+		public XnlSysmapRequest() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace Mototrbo.Xnl
+{
+    enum ConnectionResultCode : byte
+    {
+        Success = 1,
+        Failure = 0
+    }
+}

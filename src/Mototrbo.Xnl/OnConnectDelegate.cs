@@ -1,0 +1,4 @@
+namespace Mototrbo.Xnl
+{
+    public delegate void OnConnectDelegate();
+}

@@ -1,0 +1,8 @@
+namespace Mototrbo.Xnl
+{
+    public enum SendStatus
+    {
+        Success,
+        Failed
+    }
+}

@@ -1,0 +1,6 @@
+namespace Mototrbo.Xnl
+{
+    using global::Mototrbo.Xnl.Messages;
+
+    public delegate void SysMapBroadcastDelegate(SysmapDevice[] connectedDevices);
+}

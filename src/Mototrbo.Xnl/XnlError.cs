@@ -1,0 +1,9 @@
+namespace Mototrbo.Xnl
+{
+    public enum XnlError
+    {
+        NoReply,
+        ConnectionFailure,
+        AlreadyConnected
+    }
+}
