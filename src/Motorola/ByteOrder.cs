@@ -1,0 +1,8 @@
+namespace Motorola
+{
+	public enum ByteOrder
+	{
+		BigEndian,
+		LittleEndian
+	}
+}
