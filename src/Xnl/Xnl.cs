@@ -232,7 +232,7 @@ namespace Mototrbo.Xnl
 			if (!_sentMessages.ContainsKey(message.TransactionId) && !(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
 			{
 				message.SentCount = 1;
-				message.Callback = callback;
+				message.Callback = callback + Handle_MessageSendStatus;
 				_sentMessages.Add(message.TransactionId, message);
 			}
 			message.TimeTickSent = Environment.TickCount;
@@ -469,13 +469,13 @@ namespace Mototrbo.Xnl
 
 			((XnlConnectionRequest)message).AuthenticationKey = _encryptedSeed;
 
-			Send(message, Handle_MessageSendStatus);
+			Send(message, null);
         }
 
 		private void SendAuthKeyRequest() {
 			XnlMessage message = new XnlAuthKeyRequest();
 			message.DestinationAddr = _master;
-			Send(message, Handle_MessageSendStatus);
+			Send(message, null);
 		}
 
 		private void SendDeviceMasterQuery()
