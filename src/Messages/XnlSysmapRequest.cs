@@ -4,6 +4,7 @@ namespace Mototrbo.Xnl.Messages
 	{
 		public XnlSysmapRequest() : base()
 		{
+			Opcode = (ushort)XnlOpcode.XnlDeviceSysmapRequest;
 		}
 	}
 }

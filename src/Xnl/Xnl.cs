@@ -382,6 +382,7 @@ namespace Mototrbo.Xnl
 			}
 			else if (message is XnlSysmapBroadcast)
 			{
+				RemoveSentMessage(message.TransactionId, SendStatus.Success);
 				XnlSysmapBroadcast sysmapBroadcast = (XnlSysmapBroadcast)message;
 				if (_onSysMapReceived != null)
 				{

@@ -71,6 +71,20 @@ namespace Mototrbo.Xnl.Tests
 		}
 
 		[Fact]
+		public void SysmapRequestIsAnsweredWithTheSystemMap()
+		{
+			using var radio = new Radio(Key, Delta, "0");
+			var client = new Client(new Xnl("127.0.0.1", radio.Port, Key, Delta));
+			client.Connect();
+			Take(client.Sysmaps);
+
+			Assert.Equal(SendStatus.Success, client.Send(new XnlSysmapRequest()));
+			Assert.Single(Take(client.Sysmaps));
+			Assert.Empty(client.Errors);
+			client.Xnl.Disconnect();
+		}
+
+		[Fact]
 		public void TheRadioClosingTheLinkIsAConnectionFailure()
 		{
 			var radio = new Radio(Key, Delta, "0");
