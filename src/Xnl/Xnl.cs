@@ -217,6 +217,13 @@ namespace Mototrbo.Xnl
 				}
 			}
 
+			if (!_sentMessages.ContainsKey(message.TransactionId) && !(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
+			{
+				message.SentCount = 1;
+				message.Callback = callback + Handle_MessageSendStatus;
+				_sentMessages.Add(message.TransactionId, message);
+			}
+
 			byte[] packet = new byte[message.MsgLength + 2];
 			Util.Write(message, packet, 0, ByteOrder.BigEndian, true); 
 
@@ -227,13 +234,6 @@ namespace Mototrbo.Xnl
 			else
 			{
 				_device.Write(packet, 2, packet.Length - 2);
-			}
-
-			if (!_sentMessages.ContainsKey(message.TransactionId) && !(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
-			{
-				message.SentCount = 1;
-				message.Callback = callback + Handle_MessageSendStatus;
-				_sentMessages.Add(message.TransactionId, message);
 			}
 			message.TimeTickSent = Environment.TickCount;
 		}
