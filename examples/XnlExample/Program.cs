@@ -1,6 +1,7 @@
 // XnlExample: connects to a radio with Mototrbo.Xnl, prints its system map, sends each payload to the master in a
 // data message, prints its send status and each payload that comes back, then disconnects.
 //   dotnet run --project examples/XnlExample -- tcp <host> <port> <key> <delta> <hex payload>...
+//   dotnet run --project examples/XnlExample -- serial <port name> <key> <delta> <hex payload>...
 using Mototrbo.Xnl;
 using Mototrbo.Xnl.Exceptions;
 using Mototrbo.Xnl.Messages;
@@ -14,8 +15,10 @@ namespace XnlExample
 	{
 		static int Main(string[] args)
 		{
-			IXnlDevice device = new XnlTcpDevice(args[1], int.Parse(args[2]), args[3], args[4]);
-			string[] payloads = args.Skip(5).ToArray();
+			bool tcp = args[0] == "tcp";
+			IXnlDevice device = tcp ? new XnlTcpDevice(args[1], int.Parse(args[2]), args[3], args[4])
+				: new XnlSerialDevice(args[1], args[2], args[3]);
+			string[] payloads = args.Skip(tcp ? 5 : 4).ToArray();
 
 			var xnl = new Xnl(device);
 			var answered = new ManualResetEventSlim();

@@ -97,6 +97,29 @@ namespace Mototrbo.Xnl.Tests
 			Assert.False(client.Xnl.Connected);
 		}
 
+		[Fact]
+		public void ConnectsOverASerialPortAndEchoesAPayload()
+		{
+			string directory = Directory.CreateTempSubdirectory("xnl").FullName;
+			string radioEnd = Path.Combine(directory, "radio"), clientEnd = Path.Combine(directory, "client");
+			using var socat = Process.Start("socat", $"pty,raw,echo=0,link={radioEnd} pty,raw,echo=0,link={clientEnd}");
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => File.Exists(radioEnd) && File.Exists(clientEnd), 5000), "no terminals");
+				using var radio = new Radio(Key, Delta, "--serial", radioEnd);
+				var client = new Client(new Xnl(new XnlSerialDevice(clientEnd, Key, Delta)));
+				client.Connect();
+
+				Assert.Equal(SendStatus.Success, client.Send(new XnlDataMessage { Payload = new byte[] { 7, 8 } }));
+				Assert.Equal(new byte[] { 7, 8 }, ((XnlDataMessage)Take(client.Received)).Payload);
+				client.Xnl.Disconnect();
+			}
+			finally
+			{
+				socat.Kill();
+			}
+		}
+
 		/// <summary>
 		/// Records what an Xnl reports to its caller.
 		/// </summary>
