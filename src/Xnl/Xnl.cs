@@ -2,6 +2,7 @@ using Mototrbo.Xnl.Exceptions;
 using Mototrbo.Xnl.Messages;
 using Motorola;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -159,7 +160,8 @@ namespace Mototrbo.Xnl
 			Init();
 		}
 
-		Dictionary<ushort, XnlMessage> _sentMessages = new Dictionary<ushort, XnlMessage>();
+		ConcurrentDictionary<ushort, XnlMessage> _sentMessages = new ConcurrentDictionary<ushort, XnlMessage>();
+		readonly object _sendLock = new object();
 		
         public bool Connected { get { return _state == XnlState.Connected; } }
         volatile XnlState _state = XnlState.WaitConnect;
@@ -204,38 +206,41 @@ namespace Mototrbo.Xnl
 
 		public void Send(XnlMessage message, MessageSendStatusDelegate callback)
 		{
-			message.SourceAddr = _xnlAddress;
-			if (message.DestinationAddr == 0)
-				message.DestinationAddr = _master;
-			if (message.TransactionId == 0 && !_sentMessages.ContainsKey(message.TransactionId) && _state == XnlState.Connected &&
-				!(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
+			lock (_sendLock)
 			{
-				message.TransactionId = NextTransactionId();
-				if (message is XnlDataMessage && message.XnlFlag == 0)
+				message.SourceAddr = _xnlAddress;
+				if (message.DestinationAddr == 0)
+					message.DestinationAddr = _master;
+				if (message.TransactionId == 0 && !_sentMessages.ContainsKey(message.TransactionId) && _state == XnlState.Connected &&
+					!(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
 				{
-					message.XnlFlag = NextXnlFlags();
+					message.TransactionId = NextTransactionId();
+					if (message is XnlDataMessage && message.XnlFlag == 0)
+					{
+						message.XnlFlag = NextXnlFlags();
+					}
 				}
-			}
 
-			if (!_sentMessages.ContainsKey(message.TransactionId) && !(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
-			{
-				message.SentCount = 1;
-				message.Callback = callback + Handle_MessageSendStatus;
-				_sentMessages.Add(message.TransactionId, message);
-			}
+				if (!_sentMessages.ContainsKey(message.TransactionId) && !(message is XnlDataMsgAck) && !(message is XnlDeviceMasterQuery))
+				{
+					message.SentCount = 1;
+					message.Callback = callback + Handle_MessageSendStatus;
+					_sentMessages.TryAdd(message.TransactionId, message);
+				}
 
-			byte[] packet = new byte[message.MsgLength + 2];
-			Util.Write(message, packet, 0, ByteOrder.BigEndian, true); 
+				byte[] packet = new byte[message.MsgLength + 2];
+				Util.Write(message, packet, 0, ByteOrder.BigEndian, true); 
 
-			if (_device.ConnectionType == XnlConnectionType.Tcp)
-			{
-				_device.Write(packet, 0, packet.Length);
+				if (_device.ConnectionType == XnlConnectionType.Tcp)
+				{
+					_device.Write(packet, 0, packet.Length);
+				}
+				else
+				{
+					_device.Write(packet, 2, packet.Length - 2);
+				}
+				message.TimeTickSent = Environment.TickCount;
 			}
-			else
-			{
-				_device.Write(packet, 2, packet.Length - 2);
-			}
-			message.TimeTickSent = Environment.TickCount;
 		}
 
 		public void Join() {
@@ -396,7 +401,7 @@ namespace Mototrbo.Xnl
 			XnlMessage oldMessage;
 			if (_sentMessages.TryGetValue(transactionId, out oldMessage))
 			{
-				if (oldMessage != null && _sentMessages.Remove(transactionId) && oldMessage.Callback != null)
+				if (oldMessage != null && _sentMessages.TryRemove(transactionId, out oldMessage) && oldMessage.Callback != null)
 				{
 					oldMessage.Callback(oldMessage, status);
 				}

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Mototrbo.Xnl.Tests
@@ -64,6 +65,11 @@ namespace Mototrbo.Xnl.Tests
 				Assert.Equal(SendStatus.Success, client.Send(new XnlDataMessage { Payload = payload }));
 				Assert.Equal(payload, ((XnlDataMessage)Take(client.Received)).Payload);
 			}
+
+			var statuses = new BlockingCollection<SendStatus>();
+			Parallel.For(0, 100, i => client.Xnl.Send(new XnlDataMessage { Payload = new byte[] { (byte)i } }, (sent, result) => statuses.Add(result)));
+			Assert.All(Enumerable.Range(0, 100).Select(i => Take(statuses)), status => Assert.Equal(SendStatus.Success, status));
+			Assert.Equal(Enumerable.Range(0, 100), Enumerable.Range(0, 100).Select(i => (int)((XnlDataMessage)Take(client.Received)).Payload[0]).Order());
 
 			Assert.Equal(SendStatus.Failed, client.Send(new XnlDataMessage { Payload = new byte[] { 6 }, DestinationAddr = 0x7777 }));
 			Assert.Equal(XnlError.NoReply, Take(client.Errors));
