@@ -345,7 +345,7 @@ namespace Mototrbo.Xnl
 			{
 				RemoveSentMessage(message.TransactionId, SendStatus.Success);
 				XnlConnectionReply reply = (XnlConnectionReply)message;
-				if (reply.ResultCode == 0x00)
+				if (reply.ResultCode == (byte)ConnectionResultCode.Failure)
 				{
 					RaiseError(XnlError.ConnectionFailure);
 				}

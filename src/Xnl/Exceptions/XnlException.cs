@@ -18,15 +18,15 @@ namespace Mototrbo.Xnl.Exceptions
 
 	public class XnlRadioAlreadyConnectedException : XnlException
 	{
-		public XnlRadioAlreadyConnectedException() : base(null, 2) {}
-		public XnlRadioAlreadyConnectedException(string message) : base(message, 2) {}
+		public XnlRadioAlreadyConnectedException() : base(null, (int)XnlError.AlreadyConnected) {}
+		public XnlRadioAlreadyConnectedException(string message) : base(message, (int)XnlError.AlreadyConnected) {}
 	}
 
 	public class XnlConnectionException : XnlException
 	{
-		public XnlConnectionException() : base(null, 1) {}
-		public XnlConnectionException(string message) : base(message, 1) {}
+		public XnlConnectionException() : base(null, (int)XnlError.ConnectionFailure) {}
+		public XnlConnectionException(string message) : base(message, (int)XnlError.ConnectionFailure) {}
 		public XnlConnectionException(string message, Exception innerException)
-			: base(message, 1, innerException) {}
+			: base(message, (int)XnlError.ConnectionFailure, innerException) {}
 	}
 }
