@@ -17,7 +17,7 @@ namespace Mototrbo.Xnl.Messages
 		/// <summary>
 		/// Default constructor with defaults set for device type 10 and AuthenticationIndex 1.
 		/// </summary>
-		public XnlConnectionRequest() : this((byte)10, 1) { }
+		public XnlConnectionRequest() : this(10, 1) { }
 
 		public XnlConnectionRequest(byte deviceType, byte authenticationIndex) : base()
         {

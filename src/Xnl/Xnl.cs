@@ -3,8 +3,6 @@ using Mototrbo.Xnl.Messages;
 using Motorola;
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 
 namespace Mototrbo.Xnl
@@ -467,13 +465,13 @@ namespace Mototrbo.Xnl
 
 		private void SendConnectionRequest(UInt32[] authSeed)
         {
-            XnlMessage message = new XnlConnectionRequest(_device.DeviceType, _device.AuthenticationIndex);
-			((XnlConnectionRequest)message).PreferredXnlAddress = _xnlAddress;
+            XnlConnectionRequest message = new XnlConnectionRequest(_device.DeviceType, _device.AuthenticationIndex);
+			message.PreferredXnlAddress = _xnlAddress;
 			message.DestinationAddr = _master;
 
             Util.Encipher(authSeed, ref _encryptedSeed, _device.AuthenticationKey, _device.Delta);
 
-			((XnlConnectionRequest)message).AuthenticationKey = _encryptedSeed;
+			message.AuthenticationKey = _encryptedSeed;
 
 			Send(message, null);
         }
